@@ -787,7 +787,7 @@ namespace Intel.DigitalFence
                 // reads them through Convert.ToBoolean.
                 if (typeName.Contains(typeof(bool).Name) || typeName.Contains(typeof(string).Name))
                 {
-                    pSectionKey.SetValue(keyName, value, RegistryValueKind.String);
+                    pSectionKey.SetValue(keyName, value.ToString(), RegistryValueKind.String);
                 }
                 else if (typeName.Contains(typeof(int).Name))
                 {

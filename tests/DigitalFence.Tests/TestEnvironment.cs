@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Intel.DigitalFence.Tests
+{
+    /// <summary>
+    /// Points Mono's registry and event log at folders of this test run, and SystemRoot at the
+    /// stand-in programs, before any test touches them.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dftests-" + Process.GetCurrentProcess().Id);
+        public static readonly string EventLogDir = Path.Combine(Root, "eventlog");
+        public static readonly string OutputDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        static TestEnvironment()
+        {
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
+            Environment.SetEnvironmentVariable("TMPDIR", Root);
+            string dir = OutputDir;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            }
+
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(dir, "stubs", "bin"));
+        }
+
+        public static void Init()
+        {
+        }
+
+        /// <summary>
+        /// Runs a program of the build the way a user starts it, and returns its exit code and output.
+        /// </summary>
+        public static int Run(string exe, string args, out string output)
+        {
+            Init();
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDir, exe) + "\" " + args)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(info))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+}
