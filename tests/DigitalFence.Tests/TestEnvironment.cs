@@ -16,6 +16,7 @@ namespace Intel.DigitalFence.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "dftests-" + Process.GetCurrentProcess().Id);
         public static readonly string EventLogDir = Path.Combine(Root, "eventlog");
         public static readonly string OutputDir = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string WlanStateFile = Path.Combine(Root, "wlan.state");
 
         static TestEnvironment()
         {
@@ -23,6 +24,7 @@ namespace Intel.DigitalFence.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
             Environment.SetEnvironmentVariable("TMPDIR", Root);
+            Environment.SetEnvironmentVariable("WLAN_STATE_FILE", WlanStateFile);
             string dir = OutputDir;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
             {
@@ -34,6 +36,22 @@ namespace Intel.DigitalFence.Tests
 
         public static void Init()
         {
+        }
+
+        /// <summary>
+        /// Writes the WLAN adapter's state: one "SSID|profile|secured|auth|cipher|connected" line a
+        /// network in range. No line at all removes the adapter.
+        /// </summary>
+        public static void SetWlan(params string[] networks)
+        {
+            Init();
+            if (networks.Length == 0)
+            {
+                File.Delete(WlanStateFile);
+                return;
+            }
+
+            File.WriteAllLines(WlanStateFile, networks);
         }
 
         /// <summary>
