@@ -137,7 +137,7 @@ namespace Intel.DigitalFenceService
                     if (ssidBlackList.Contains(home.SSID) || !home.IsSecure(allowedCrypto, allowedCipher))
                     {
                         this.configurationProvider.RemoveHomeWirelessNetwork(home);
-                        Logger.WriteErrorToEventViewer(Properties.Resources.EnableWakeTimerFailed);
+                        Logger.WriteErrorToEventViewer(Properties.Resources.HomeWirelessRemovedFromSafeZone);
                     }
                 }
             }
@@ -227,6 +227,7 @@ namespace Intel.DigitalFenceService
             // Subscribing to ElapsedEvent is the last step, so OnWakeUp only runs once zoneEngine
             // and the UI service exist.
             timer.ElapsedEvent += new WaitableTimer.ElapsedEventHandler(this.OnWakeUp);
+            DefaultUIService.WakeLogicTriggered += this.OnWakeUp;
 
         }
 
@@ -460,14 +461,14 @@ namespace Intel.DigitalFenceService
             bool isUnsafeZone = false;
             try
             {
-                Context context = new Context(Context.SecurityCondition.SafeZone);
+                Context context = new Context(Context.SecurityCondition.Safe);
 
                 // Give some time for the Wifi statckstack to stabilize before calling zoneEngine
                 Thread.Sleep(TIMER_WAIT_WIFI_STABILIZE_MS);
                 if (this.zoneEngine.IsInSafeZone() == false)
                 {
                     Logger.WriteCriticalInformationToEventViewer(Properties.Resources.InUnsafeZone);
-                    context.ZoneSecurityCondition = Context.SecurityCondition.NotSafeZone;
+                    context.ZoneSecurityCondition = Context.SecurityCondition.Unsafe;
                     isUnsafeZone = true;
                 }
 

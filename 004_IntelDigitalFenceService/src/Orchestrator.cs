@@ -107,7 +107,7 @@ namespace Intel.DigitalFenceService
                 case (int)ServiceControl.POWEREVENT:
                     // Payload data is read only for PowerSettingChange, and only when a pointer
                     // was supplied, so PtrToStructure never reads address zero.
-                    if ((int)PowerBroadcastStatus.PowerSettingChange == eventType && eventData != IntPtr.Zero)
+                    if (ConnectedStandByDecisionEngine.PBT_POWERSETTINGCHANGE == eventType && eventData != IntPtr.Zero)
                     {
                         POWERBROADCAST_SETTING powerBroadcastPowerSetting;
                         powerBroadcastPowerSetting = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(eventData, typeof(POWERBROADCAST_SETTING));

@@ -295,8 +295,8 @@ namespace Intel.DigitalFenceService
             // or CCMP ciphers.
             List<int> allowedAuthAlgorithms = new List<int>
          {
-             (int) Dot11AuthenticationAlgorithm.DOT11_AUTH_ALGO_RSNA,
-             (int) Dot11AuthenticationAlgorithm.DOT11_AUTH_ALGO_RSNA_PSK
+             (int) Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2,
+             (int) Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2PSK
          };
             confProvider.SetAllowedAuthenticationAlgorithms(allowedAuthAlgorithms);
 
@@ -321,14 +321,14 @@ namespace Intel.DigitalFenceService
                  "TSNOfficeWLAN",
                  "On Connect v2.1",
                  true,
-                 Dot11AuthenticationAlgorithm.DOT11_AUTH_ALGO_RSNA,
+                 Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2,
                  Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_CCMP);
 
             WirelessData primaryWLANVoiceData = new WirelessData(
                 "RSN2OfficeWLAN",
                 "Primary WLAN Voice-Data v2",
                 true,
-                Dot11AuthenticationAlgorithm.DOT11_AUTH_ALGO_RSNA,
+                Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2,
                 Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_CCMP);
 
             List<WirelessData> wirelessNetworksList = new List<WirelessData>();
@@ -568,7 +568,7 @@ namespace Intel.DigitalFenceService
         private void BackUpRestoreReg(bool backRes)
         {
           var executingDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-          string param = backRes? "R":"B";
+          string param = backRes? "B":"R";
           try
           {	  
             IShell shell = new Shell();

@@ -25,9 +25,15 @@ namespace Intel.DigitalFence.Tests
     [ExportMetadata("DigitalFenceCustomActionMetaData", "Slow action")]
     public class SlowAction : ICustomActionContract
     {
+        /// <summary>
+        /// Slow only while a test asks for it.
+        /// </summary>
         public void ExecuteAction(Context context)
         {
-            Thread.Sleep(60000);
+            if (AppDomain.CurrentDomain.GetData("SlowAction") != null)
+            {
+                Thread.Sleep(60000);
+            }
         }
     }
 
@@ -48,6 +54,7 @@ namespace Intel.DigitalFence.Tests
         {
             TestEnvironment.Init();
             AppDomain.CurrentDomain.SetData("RecordingAction", "");
+            AppDomain.CurrentDomain.SetData("SlowAction", true);
             string plugin = typeof(RecordingAction).Assembly.Location;
             using (ActionComposition composition = new ActionComposition(1000))
             {
@@ -60,6 +67,8 @@ namespace Intel.DigitalFence.Tests
                 Assert.Equal("Unsafe", AppDomain.CurrentDomain.GetData("RecordingAction"));
                 Assert.InRange(watch.ElapsedMilliseconds, 900, 10000);
             }
+
+            AppDomain.CurrentDomain.SetData("SlowAction", null);
 
             // A library that loads but exports no action is still the one used: nothing runs.
             AppDomain.CurrentDomain.SetData("RecordingAction", "");

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Threading;
 using Intel.DigitalFenceService;
 using Xunit;
 
@@ -39,12 +38,12 @@ namespace Intel.DigitalFence.Tests
             network.WlanNetworkDisconnected += (sender, e) => disconnected = e;
 
             TestEnvironment.SetWlan(ZoneEngineTests.HOME);
-            Thread.Sleep(1000);
+            Assert.True(TestEnvironment.WaitFor(() => connected != null, 10000));
             Assert.Equal("HomeNet", connected.SSID);
             Assert.Null(disconnected);
 
             TestEnvironment.SetWlan("Cafe|Cafe|false|1|0|");
-            Thread.Sleep(1000);
+            Assert.True(TestEnvironment.WaitFor(() => disconnected != null, 10000));
             Assert.Equal("Home profile", disconnected.Name);
         }
 

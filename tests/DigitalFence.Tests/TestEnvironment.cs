@@ -17,6 +17,8 @@ namespace Intel.DigitalFence.Tests
         public static readonly string EventLogDir = Path.Combine(Root, "eventlog");
         public static readonly string OutputDir = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string WlanStateFile = Path.Combine(Root, "wlan.state");
+        public static readonly string PowerRequestsFile = Path.Combine(Root, "powrprof.log");
+        public static readonly string PowercfgStateFile = Path.Combine(Root, "powercfg.state");
 
         static TestEnvironment()
         {
@@ -25,6 +27,8 @@ namespace Intel.DigitalFence.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
             Environment.SetEnvironmentVariable("TMPDIR", Root);
             Environment.SetEnvironmentVariable("WLAN_STATE_FILE", WlanStateFile);
+            Environment.SetEnvironmentVariable("POWRPROF_LOG", PowerRequestsFile);
+            Environment.SetEnvironmentVariable("POWERCFG_STATE_FILE", PowercfgStateFile);
             string dir = OutputDir;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
             {
@@ -55,16 +59,50 @@ namespace Intel.DigitalFence.Tests
         }
 
         /// <summary>
-        /// Runs a program of the build the way a user starts it, and returns its exit code and output.
+        /// The suspend and hibernate requests the powrprof stand-in has received so far.
         /// </summary>
-        public static int Run(string exe, string args, out string output)
+        public static string[] PowerRequests()
         {
             Init();
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDir, exe) + "\" " + args)
+            return File.Exists(PowerRequestsFile) ? File.ReadAllLines(PowerRequestsFile) : new string[0];
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, at most the given time.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                {
+                    return false;
+                }
+
+                System.Threading.Thread.Sleep(100);
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Runs a program of the build the way a user starts it, and returns its exit code and output.
+        /// </summary>
+        public static int Run(string exe, string args, out string output, string registryPath = null)
+        {
+            Init();
+            ProcessStartInfo info = new ProcessStartInfo(exe.StartsWith("mono") ? exe : "mono", (exe.StartsWith("mono") ? "" : "\"" + Path.Combine(OutputDir, exe) + "\" ") + args)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                WorkingDirectory = OutputDir
             };
+            if (registryPath != null)
+            {
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
+            }
+
             using (Process process = Process.Start(info))
             {
                 output = process.StandardOutput.ReadToEnd();

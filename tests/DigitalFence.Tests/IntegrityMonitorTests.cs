@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Intel.DigitalFenceService;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Intel.DigitalFence.Tests
+{
+    /// <summary>
+    /// Configuration changes reach DecisionEngine through IntegrityMonitor's registry watchers, as
+    /// Orchestrator.OnStart joins them.
+    /// </summary>
+    public class IntegrityMonitorTests
+    {
+        /// <summary>
+        /// The key IntegrityMonitor watches on a 64-bit OS; under Mono nothing redirects it.
+        /// </summary>
+        internal const string WATCHED_KEY = @"SOFTWARE\Wow6432Node\Intel\Digital Fence";
+        private const string POWER_SCHEMES_KEY = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
+        private const int WATCH_MS = 3000;
+
+        internal static void Write(string path, string name, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        internal static bool Raised(Action<EventHandler> subscribe, Action change)
+        {
+            ManualResetEvent raised = new ManualResetEvent(false);
+            subscribe((sender, e) => raised.Set());
+            change();
+            return raised.WaitOne(WATCH_MS);
+        }
+
+        internal static IEnumerable<string> LogMessages()
+        {
+            using (System.Diagnostics.EventLog log = new System.Diagnostics.EventLog("Application"))
+            {
+                return log.Entries.Cast<System.Diagnostics.EventLogEntry>().Select(e => e.Message).ToList();
+            }
+        }
+
+        [Fact]
+        public void ConfigurationChangeIsAppliedByTheDecisionEngine()
+        {
+            ConfigurationProvider provider = ConfigurationProviderTests.NewProvider();
+            provider.SetAllowedAuthenticationAlgorithms(new List<int> { 6, 7 });
+            provider.SetAllowedCipherAlgorithms(new List<int> { 4 });
+            provider.SetSSIDBlacklist(new List<string> { "linksys" });
+            File.Delete(TestEnvironment.PowercfgStateFile);
+            using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
+            using (InspectableDecisionEngine engine = new InspectableDecisionEngine(provider))
+            {
+                monitor.GlobalConfigurationChanged += engine.OnConfigurationChanged;
+                provider.SetSleepDurationSeconds(120);
+                provider.SetPeriodicWakeEnabled(true);
+                provider.SetHomeWirelessNetworks(new List<WirelessData>
+                {
+                    new WirelessData("HomeNet", "Home", true, Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2PSK, Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_CCMP),
+                    new WirelessData("linksys", "Blacklisted", true, Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2PSK, Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_CCMP),
+                    new WirelessData("OldNet", "Insecure", true, Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPAPSK, Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_TKIP)
+                });
+
+                Assert.True(Raised(handler => monitor.GlobalConfigurationChanged += new GlobalConfigurationChangedHandler(handler),
+                    () => Write(WATCHED_KEY + @"\Time", "S3SleepDurationSeconds", "120")));
+                Thread.Sleep(2000);
+
+                Assert.Equal(120000, engine.Timer.Interval);
+                Assert.True(engine.Timer.Enable);
+                Assert.True(new Power().IsWakeTimerEnabled());
+                Assert.Equal(new[] { "HomeNet" }, provider.GetHomeWirelessNetworks().Select(w => w.SSID));
+                Assert.Contains(Intel.DigitalFenceService.Properties.Resources.HomeWirelessRemovedFromSafeZone, LogMessages());
+
+                provider.SetPeriodicWakeEnabled(false);
+                engine.OnConfigurationChanged(null, EventArgs.Empty);
+                Assert.False(engine.Timer.Enable);
+            }
+        }
+
+        [Fact]
+        public void CustomActionChangeIsCheckedForSignatures()
+        {
+            ConfigurationProvider provider = ConfigurationProviderTests.NewProvider();
+            using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
+            {
+                provider.SetCustomActionLibrariesPath(new List<string> { "/nonexistent/plugin.dll" });
+                Assert.True(Raised(handler => monitor.ActionsConfigurationChanged += new ActionsConfigurationChangedHandler(handler),
+                    () => Write(WATCHED_KEY + @"\CustomAction", "Changed", "1")));
+
+                provider.SetCustomActionLibrariesPath(new List<string> { typeof(RecordingAction).Assembly.Location });
+                Assert.True(Raised(handler => monitor.InvalidActionsConfigurationChanged += new InvalidActionsConfigurationChangedHandler(handler),
+                    () => Write(WATCHED_KEY + @"\CustomAction", "Changed", "2")));
+            }
+        }
+
+        [Fact]
+        public void PowerOptionChangeEnablesWakeTimers()
+        {
+            ConfigurationProvider provider = ConfigurationProviderTests.NewProvider();
+            File.Delete(TestEnvironment.PowercfgStateFile);
+            using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
+            using (InspectableDecisionEngine engine = new InspectableDecisionEngine(provider))
+            {
+                monitor.PowerOptionsChanged += engine.OnPowerOptionsChanged;
+                Assert.True(Raised(handler => monitor.PowerOptionsChanged += new PowerOptionsChangedHandler(handler),
+                    () => Write(POWER_SCHEMES_KEY, "ActivePowerScheme", Guid.NewGuid().ToString())));
+                Thread.Sleep(500);
+
+                Assert.True(new Power().IsWakeTimerEnabled());
+                Assert.Contains(Intel.DigitalFenceService.Properties.Resources.WakeTimersEnabled, LogMessages());
+            }
+        }
+    }
+}
