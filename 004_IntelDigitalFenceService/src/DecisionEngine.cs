@@ -227,7 +227,7 @@ namespace Intel.DigitalFenceService
             // Subscribing to ElapsedEvent is the last step, so OnWakeUp only runs once zoneEngine
             // and the UI service exist.
             timer.ElapsedEvent += new WaitableTimer.ElapsedEventHandler(this.OnWakeUp);
-            DefaultUIService.WakeLogicTriggered += this.OnWakeUp;
+            this.communicationService.WakeLogicTriggered += this.OnWakeUp;
 
         }
 

@@ -14,11 +14,22 @@ namespace Intel.DigitalFenceService
     internal class UICommunicationServiceWrapper
     {
         private ServiceHost host;
+        private DefaultUIService service;
 
         public UICommunicationServiceWrapper(ConfigurationProvider configurationProvider, INetwork network, ZoneEngine zoneEngine)
         {
-            host = new ServiceHost(new DefaultUIService(configurationProvider, network, zoneEngine));
+            service = new DefaultUIService(configurationProvider, network, zoneEngine);
+            host = new ServiceHost(service);
             host.AddServiceEndpoint(typeof(IUICommunicationService), UICommunicationChannel.CreateBinding(), UICommunicationChannel.ADDRESS);
+        }
+
+        /// <summary>
+        /// Raised when the UI asks for the wake logic to run.
+        /// </summary>
+        public event EventHandler WakeLogicTriggered
+        {
+            add { service.WakeLogicTriggered += value; }
+            remove { service.WakeLogicTriggered -= value; }
         }
 
         public void Open()
@@ -44,10 +55,7 @@ namespace Intel.DigitalFenceService
         #region Members
         private static readonly List<IUICommunicationServiceCallback> subscribers = new List<IUICommunicationServiceCallback>();
 
-        /// <summary>
-        /// Raised when the UI asks for the wake logic to run.
-        /// </summary>
-        public static event EventHandler WakeLogicTriggered;
+        public event EventHandler WakeLogicTriggered;
 
         private ConfigurationProvider configurationProvider;
         private INetwork network;

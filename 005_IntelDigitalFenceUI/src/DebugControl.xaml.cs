@@ -29,11 +29,26 @@ namespace Intel.DigitalFenceUI
 
         private void TriggerWakeLogicClick(object sender, RoutedEventArgs e)
         {
-            
+            try
+            {
+                proxy.TriggerWakeLogic();
+            }
+            catch (Exception ex)
+            {
+                showError(Properties.Resources.ErrorMessageGeneric, ex);
+            }
         }
 
         private void IsInSafeZoneClick(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                txtInSafeZone.Text = proxy.IsInSafeZone() ? Properties.Resources.True : Properties.Resources.False;
+            }
+            catch (Exception ex)
+            {
+                showError(Properties.Resources.ErrorMessageGeneric, ex);
+            }
         }
     }
 }
