@@ -101,14 +101,23 @@ namespace NativeWifi
             public event WlanConnectionNotificationEventHandler WlanConnectionNotification;
 
             private readonly string stateFile;
-            private readonly Timer watcher;
+            private readonly Thread watcher;
             private Wlan.WlanAvailableNetwork? connected;
 
             internal WlanInterface(string stateFile)
             {
                 this.stateFile = stateFile;
                 connected = Connected(GetAvailableNetworkList(0));
-                watcher = new Timer(state => Poll(), null, POLL_MS, POLL_MS);
+                // The WLAN service calls back on a thread of its own
+                watcher = new Thread(() =>
+                {
+                    while (true)
+                    {
+                        Thread.Sleep(POLL_MS);
+                        Poll();
+                    }
+                }) { IsBackground = true };
+                watcher.Start();
             }
 
             public Wlan.WlanInterfaceState InterfaceState

@@ -88,5 +88,21 @@ namespace Intel.DigitalFence.Tests
             ConfigurationProviderTests.AssertSameItems(new[] { 2, 4 }, provider.GetAllowedCipherAlgorithms());
             Assert.Empty(provider.GetCustomActionLibrariesPath());
         }
+
+        [Fact]
+        public void InstallBacksUpTheSettingsAndUninstallRestoresThem()
+        {
+            TestEnvironment.Init();
+            new ConfigurationProvider(new RegistryConfigurationSource("Intel", "Digital Fence")).SetPeriodicWakeEnabled(true);
+            System.Threading.Thread.Sleep(RegistryBackupTests.REGISTRY_FLUSH_MS);
+            string backupFile = Path.Combine(TestEnvironment.Root, "DigitalFenceBackup.reg");
+            Preconditions preconditions = new Preconditions();
+
+            typeof(Preconditions).GetMethod("BackupReg", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(preconditions, null);
+            Assert.True(File.Exists(backupFile));
+
+            typeof(Preconditions).GetMethod("restoreReg", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(preconditions, null);
+            Assert.False(File.Exists(backupFile));
+        }
     }
 }

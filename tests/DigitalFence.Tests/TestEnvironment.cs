@@ -29,6 +29,8 @@ namespace Intel.DigitalFence.Tests
             Environment.SetEnvironmentVariable("WLAN_STATE_FILE", WlanStateFile);
             Environment.SetEnvironmentVariable("POWRPROF_LOG", PowerRequestsFile);
             Environment.SetEnvironmentVariable("POWERCFG_STATE_FILE", PowercfgStateFile);
+            // Programs started by a Windows path (with backslashes) find their libraries beside them here too
+            Environment.SetEnvironmentVariable("MONO_PATH", OutputDir);
             string dir = OutputDir;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
             {
