@@ -157,7 +157,7 @@ namespace ProxyClient
             {
                 throw new ServiceException(ex.Message, ex);
             }
-            catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException || ex is ObjectDisposedException || ex is System.Net.Sockets.SocketException)
+            catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException || ex is System.Net.Sockets.SocketException)
             {
                 Close();
                 throw new UIChannelException(ex.Message, ex);
