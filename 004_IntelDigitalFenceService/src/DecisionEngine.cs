@@ -479,7 +479,7 @@ namespace Intel.DigitalFenceService
             }
             catch (Exception ex)
             {
-                Logger.WriteErrorToEventViewer(string.Format(Properties.Resources.ActionExecutionFailed, ex.Message));
+                Logger.WriteErrorToEventViewer(string.Format(Properties.Resources.ActionExecutionFailed, ex.Message, ex.Source));
             }
             return isUnsafeZone;
         }

@@ -121,8 +121,12 @@ namespace Intel.DigitalFenceService
             return zoneEngine.IsInSafeZone();
         }
 
+        /// <summary>
+        /// The wake logic runs as on a timer wake.
+        /// </summary>
         public void TriggerWakeLogic()
         {
+            Power.State = Power.States.AwakeByTimer;
             EventHandler handler = WakeLogicTriggered;
             if (handler != null)
             {

@@ -86,6 +86,17 @@ namespace Intel.DigitalFence.Tests
         }
 
         [Fact]
+        public void AFailedZoneCheckOrActionIsLogged()
+        {
+            using (InspectableDecisionEngine engine = new InspectableDecisionEngine(WakeSettings(60)))
+            {
+                // No actions are loaded yet.
+                engine.UnsafeZoneProtection();
+                Assert.Contains(IntegrityMonitorTests.LogMessages(), m => m.StartsWith("Action execution failed") && m.TrimEnd().EndsWith("Action name: DigitalFenceService"));
+            }
+        }
+
+        [Fact]
         public void UserWakeLogonAndPendingSuspendStopTheTimer()
         {
             using (InspectableDecisionEngine engine = new InspectableDecisionEngine(WakeSettings(1)))

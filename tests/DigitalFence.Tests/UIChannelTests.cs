@@ -89,7 +89,7 @@ namespace Intel.DigitalFence.Tests
                 try
                 {
                     int requests = TestEnvironment.PowerRequests().Length;
-                    Power.State = Power.States.AwakeByTimer;
+                    Power.State = Power.States.AwakeByUser;
                     proxy.TriggerWakeLogic();
                     Assert.Equal(new[] { "suspend" }, TestEnvironment.PowerRequests().Skip(requests));
                 }
