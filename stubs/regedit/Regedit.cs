@@ -1,7 +1,7 @@
 // Stand-in for Windows' regedit.exe (not available off Windows): the two calls RegistryBackup makes,
 // "/e file key" to export a key tree to a .reg file and "/s file" to import one, on this machine's
-// registry. Like a 64-bit regedit, it reads SOFTWARE\Wow6432Node\ as SOFTWARE\, where a 32-bit
-// service's keys sit here.
+// registry. SOFTWARE\Wow6432Node reaches the service's keys through the registry's WOW64 alias
+// (stubs/wow64-registry.sh), as on Windows.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,14 +39,7 @@ static class Regedit
             throw new ArgumentException("Only HKEY_LOCAL_MACHINE is supported: " + name);
         }
 
-        string path = name.Substring(HKLM.Length);
-        const string wow = "SOFTWARE\\Wow6432Node\\";
-        if (path.StartsWith(wow, StringComparison.OrdinalIgnoreCase))
-        {
-            path = "SOFTWARE\\" + path.Substring(wow.Length);
-        }
-
-        return path;
+        return name.Substring(HKLM.Length);
     }
 
     static int Export(string file, string name)
@@ -114,36 +107,40 @@ static class Regedit
         return result.ToString();
     }
 
+    /// <summary>
+    /// Reads the file as one text: a string value may hold line breaks.
+    /// </summary>
     static int Import(string file)
     {
         RegistryKey key = null;
         try
         {
-            foreach (string rawLine in File.ReadAllLines(file))
+            string text = File.ReadAllText(file);
+            for (int index = 0; index < text.Length; index++)
             {
-                string line = rawLine.Trim();
-                if (line.StartsWith("["))
+                if (text[index] == '[')
                 {
                     if (key != null)
                     {
                         key.Close();
                     }
 
-                    key = Registry.LocalMachine.CreateSubKey(LocalPath(line.Substring(1, line.Length - 2)));
+                    int end = text.IndexOf(']', index);
+                    key = Registry.LocalMachine.CreateSubKey(LocalPath(text.Substring(index + 1, end - index - 1)));
+                    index = end;
                 }
-                else if (key != null && (line.StartsWith("\"") || line.StartsWith("@")))
+                else if (key != null && (text[index] == '"' || text[index] == '@'))
                 {
-                    int index = 0;
-                    string valueName = line[0] == '@' ? string.Empty : Unquote(line, ref index);
-                    string data = line.Substring(line[0] == '@' ? 2 : index + 1);
-                    if (data.StartsWith("dword:"))
+                    string valueName = text[index] == '@' ? string.Empty : Unquote(text, ref index);
+                    index += text[index] == '@' ? 2 : 1;
+                    if (string.CompareOrdinal(text, index, "dword:", 0, 6) == 0)
                     {
-                        key.SetValue(valueName, unchecked((int)Convert.ToUInt32(data.Substring(6), 16)), RegistryValueKind.DWord);
+                        key.SetValue(valueName, unchecked((int)Convert.ToUInt32(text.Substring(index + 6, 8), 16)), RegistryValueKind.DWord);
+                        index += 14;
                     }
                     else
                     {
-                        index = 0;
-                        key.SetValue(valueName, Unquote(data, ref index), RegistryValueKind.String);
+                        key.SetValue(valueName, Unquote(text, ref index), RegistryValueKind.String);
                     }
                 }
             }

@@ -15,12 +15,11 @@ namespace Intel.DigitalFence.Tests
     /// </summary>
     public class IntegrityMonitorTests
     {
-        /// <summary>
-        /// The key IntegrityMonitor watches on a 64-bit OS; under Mono nothing redirects it.
-        /// </summary>
-        internal const string WATCHED_KEY = @"SOFTWARE\Wow6432Node\Intel\Digital Fence";
         private const string POWER_SCHEMES_KEY = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
-        private const int WATCH_MS = 3000;
+        /// <summary>
+        /// The watchers see a change once Mono has written it to disk, about 3 s after it is made.
+        /// </summary>
+        private const int WATCH_MS = 8000;
 
         internal static void Write(string path, string name, string value)
         {
@@ -49,11 +48,14 @@ namespace Intel.DigitalFence.Tests
         [Fact]
         public void ConfigurationChangeIsAppliedByTheDecisionEngine()
         {
-            ConfigurationProvider provider = ConfigurationProviderTests.NewProvider();
+            ConfigurationProvider provider = RegistryBackupTests.ServiceSettings();
+            provider.SetOnlySecureNetworksAllowed(true);
             provider.SetAllowedAuthenticationAlgorithms(new List<int> { 6, 7 });
             provider.SetAllowedCipherAlgorithms(new List<int> { 4 });
             provider.SetSSIDBlacklist(new List<string> { "linksys" });
+            provider.SetPeriodicWakeEnabled(false);
             File.Delete(TestEnvironment.PowercfgStateFile);
+            Thread.Sleep(RegistryBackupTests.REGISTRY_FLUSH_MS);
             using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
             using (InspectableDecisionEngine engine = new InspectableDecisionEngine(provider))
             {
@@ -67,35 +69,30 @@ namespace Intel.DigitalFence.Tests
                     new WirelessData("OldNet", "Insecure", true, Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPAPSK, Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_TKIP)
                 });
 
-                Assert.True(Raised(handler => monitor.GlobalConfigurationChanged += new GlobalConfigurationChangedHandler(handler),
-                    () => Write(WATCHED_KEY + @"\Time", "S3SleepDurationSeconds", "120")));
-                Thread.Sleep(2000);
-
+                Assert.True(TestEnvironment.WaitFor(() => engine.Timer.Enable && provider.GetHomeWirelessNetworks().Count == 1, 15000));
                 Assert.Equal(120000, engine.Timer.Interval);
-                Assert.True(engine.Timer.Enable);
                 Assert.True(new Power().IsWakeTimerEnabled());
                 Assert.Equal(new[] { "HomeNet" }, provider.GetHomeWirelessNetworks().Select(w => w.SSID));
                 Assert.Contains(Intel.DigitalFenceService.Properties.Resources.HomeWirelessRemovedFromSafeZone, LogMessages());
 
                 provider.SetPeriodicWakeEnabled(false);
-                engine.OnConfigurationChanged(null, EventArgs.Empty);
-                Assert.False(engine.Timer.Enable);
+                Assert.True(TestEnvironment.WaitFor(() => !engine.Timer.Enable, 15000));
             }
         }
 
         [Fact]
         public void CustomActionChangeIsCheckedForSignatures()
         {
-            ConfigurationProvider provider = ConfigurationProviderTests.NewProvider();
+            ConfigurationProvider provider = RegistryBackupTests.ServiceSettings();
+            provider.SetCustomActionLibrariesPath(new List<string>());
+            Thread.Sleep(RegistryBackupTests.REGISTRY_FLUSH_MS);
             using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
             {
-                provider.SetCustomActionLibrariesPath(new List<string> { "/nonexistent/plugin.dll" });
                 Assert.True(Raised(handler => monitor.ActionsConfigurationChanged += new ActionsConfigurationChangedHandler(handler),
-                    () => Write(WATCHED_KEY + @"\CustomAction", "Changed", "1")));
+                    () => provider.SetCustomActionLibrariesPath(new List<string> { "/nonexistent/plugin.dll" })));
 
-                provider.SetCustomActionLibrariesPath(new List<string> { typeof(RecordingAction).Assembly.Location });
                 Assert.True(Raised(handler => monitor.InvalidActionsConfigurationChanged += new InvalidActionsConfigurationChangedHandler(handler),
-                    () => Write(WATCHED_KEY + @"\CustomAction", "Changed", "2")));
+                    () => provider.SetCustomActionLibrariesPath(new List<string> { typeof(RecordingAction).Assembly.Location })));
             }
         }
 

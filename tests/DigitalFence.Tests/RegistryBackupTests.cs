@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
 using Xunit;
 
@@ -17,34 +19,46 @@ namespace Intel.DigitalFence.Tests
 
         private static readonly string BackupFile = Path.Combine(TestEnvironment.Root, "DigitalFenceBackup.reg");
 
-        private static ConfigurationProvider ServiceSettings()
+        /// <summary>
+        /// The service's own settings, which IntegrityMonitor watches and DFRegBackup backs up.
+        /// </summary>
+        internal static ConfigurationProvider ServiceSettings()
         {
             TestEnvironment.Init();
             return new ConfigurationProvider(new RegistryConfigurationSource("Intel", "Digital Fence"));
+        }
+
+        private static void ChangeSettings(ConfigurationProvider provider, int sleepSeconds, string ssid, string subnet)
+        {
+            provider.SetSleepDurationSeconds(sleepSeconds);
+            provider.SetWorkWirelessNetworks(new List<WirelessData>
+            {
+                new WirelessData(ssid, ssid + " profile", true, Dot11AuthenticationAlgorithm.AuthenticationAlgorithmWPA2, Dot11CipherAlgorithm.DOT11_CIPHER_ALGO_CCMP)
+            });
+            provider.SetIPSubnetsList(true, new List<Subnet> { new Subnet(IPAddress.Parse(subnet), IPAddress.Parse("255.255.255.0")) });
+            Thread.Sleep(REGISTRY_FLUSH_MS);
         }
 
         [Fact]
         public void BackupThenRestoreBringsBackTheSettings()
         {
             ConfigurationProvider provider = ServiceSettings();
-            provider.SetSleepDurationSeconds(600);
-                        Thread.Sleep(REGISTRY_FLUSH_MS);
+            ChangeSettings(provider, 600, "Office", "10.1.2.0");
 
             string output;
             Assert.Equal(0, TestEnvironment.Run("DFRegBackup.exe", "B", out output));
             Assert.Equal("Backed up configuration on " + BackupFile, output.Trim());
-            Assert.Contains("\"S3SleepDurationSeconds\"=dword:00000258", File.ReadAllText(BackupFile));
+            string[] backup = File.ReadAllLines(BackupFile);
+            Assert.Contains("\"S3SleepDurationSeconds\"=dword:00000258", backup);
 
-            provider.SetSleepDurationSeconds(60);
-            Thread.Sleep(REGISTRY_FLUSH_MS);
-
+            ChangeSettings(provider, 60, "Elsewhere", "192.168.7.0");
             Assert.Equal(0, TestEnvironment.Run("DFRegBackup.exe", "R", out output));
             Assert.Equal("Restored configuration from " + BackupFile, output.Trim());
             Assert.False(File.Exists(BackupFile));
 
             // This process still holds the keys it wrote; a new backup reads what is on disk now.
             Assert.Equal(0, TestEnvironment.Run("DFRegBackup.exe", "B", out output));
-            Assert.Contains("\"S3SleepDurationSeconds\"=dword:00000258", File.ReadAllText(BackupFile));
+            ConfigurationProviderTests.AssertSameItems(backup, File.ReadAllLines(BackupFile));
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace Intel.DigitalFence.Tests
 
             Assert.Contains(Intel.DigitalFenceService.Properties.Resources.ServiceClosed, LogEntriesSince(start).Select(e => e.Message));
             Assert.False(IntegrityMonitorTests.Raised(handler => monitor.GlobalConfigurationChanged += new GlobalConfigurationChangedHandler(handler),
-                () => IntegrityMonitorTests.Write(IntegrityMonitorTests.WATCHED_KEY, "Changed", Guid.NewGuid().ToString())));
+                () => RegistryBackupTests.ServiceSettings().SetSleepDurationSeconds(1234)));
         }
 
         [Fact]

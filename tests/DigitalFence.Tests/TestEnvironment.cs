@@ -8,8 +8,8 @@ using Xunit;
 namespace Intel.DigitalFence.Tests
 {
     /// <summary>
-    /// Points Mono's registry and event log at folders of this test run, and SystemRoot at the
-    /// stand-in programs, before any test touches them.
+    /// Points Mono's registry (with its WOW64 alias) and event log at folders of this test run, and
+    /// SystemRoot at the stand-in programs, before any test touches them.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -38,6 +38,7 @@ namespace Intel.DigitalFence.Tests
             }
 
             Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(dir, "stubs", "bin"));
+            Process.Start("sh", "\"" + Path.Combine(dir, "stubs", "wow64-registry.sh") + "\"").WaitForExit();
         }
 
         public static void Init()

@@ -105,8 +105,12 @@ namespace Intel.DigitalFence.Tests
         [Fact]
         public void SubscribedUIIsCalledBackOnConnectionAndConfigurationChanges()
         {
-            ConfigurationProvider provider = ZoneEngineTests.SecureSettings();
+            ConfigurationProvider provider = RegistryBackupTests.ServiceSettings();
+            provider.SetOnlySecureNetworksAllowed(false);
+            provider.SetSSIDBlacklist(new List<string>());
+            provider.SetHomeWirelessNetworks(new List<WirelessData>());
             TestEnvironment.SetWlan("Cafe|Cafe|true|7|4|");
+            System.Threading.Thread.Sleep(RegistryBackupTests.REGISTRY_FLUSH_MS);
             using (IntegrityMonitor monitor = new IntegrityMonitor(provider))
             using (InspectableDecisionEngine engine = new InspectableDecisionEngine(provider))
             {
@@ -123,7 +127,7 @@ namespace Intel.DigitalFence.Tests
                     TestEnvironment.SetWlan(ZoneEngineTests.HOME);
                     Assert.True(TestEnvironment.WaitFor(() => changed != null && changed.SSID == "HomeNet", 10000));
 
-                    IntegrityMonitorTests.Write(IntegrityMonitorTests.WATCHED_KEY, "Changed", Guid.NewGuid().ToString());
+                    Assert.Equal(DigitalFenceErrorCode.Success, proxy.AddAsTrustedNetwork(changed));
                     Assert.True(TestEnvironment.WaitFor(() => configurationChanged, 10000));
                 }
                 finally
