@@ -68,6 +68,8 @@ namespace Intel.DigitalFence.Tests
         public void InitialSettingsAreWhatTheServiceThenReadsAndKeepExistingValues()
         {
             TestEnvironment.Init();
+            // The settings as an uninstall leaves them, but for one value of the user's.
+            new RegistryConfigurationSource("Intel", "Digital Fence").ClearAll();
             ConfigurationProvider provider = new ConfigurationProvider(new RegistryConfigurationSource("Intel", "Digital Fence"));
             provider.SetSleepDurationSeconds(300);
 
