@@ -16,6 +16,7 @@ namespace Intel.DigitalFence.Tests
     public class IntegrityMonitorTests
     {
         private const string POWER_SCHEMES_KEY = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
+
         /// <summary>
         /// The watchers see a change once Mono has written it to disk, about 3 s after it is made.
         /// </summary>
