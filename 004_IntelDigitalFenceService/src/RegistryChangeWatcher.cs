@@ -15,6 +15,10 @@ namespace Intel.DigitalFenceService
     {
         private const int CHECK_PERIOD_MS = 1000;
 
+        // Mono's registry drops a key's handle on one thread when another closes the same key,
+        // so the reads of all watchers take turns.
+        private static readonly object readLock = new object();
+
         public event EventHandler RegistryChanged;
 
         private RegistryHive hive;
@@ -61,10 +65,13 @@ namespace Intel.DigitalFenceService
         private string ReadContent()
         {
             StringBuilder content = new StringBuilder();
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
-            using (RegistryKey key = baseKey.OpenSubKey(path))
+            lock (readLock)
             {
-                AppendKey(key, content);
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                using (RegistryKey key = baseKey.OpenSubKey(path))
+                {
+                    AppendKey(key, content);
+                }
             }
 
             return content.ToString();
