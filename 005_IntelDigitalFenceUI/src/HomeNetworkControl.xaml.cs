@@ -105,7 +105,22 @@ namespace Intel.DigitalFenceUI
 
         private void TrustedNetworkListSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            SetControlEnabling(RemoveTrustedWirelessButton, TrustedNetworkList.SelectedItems.Count > 0);
+            try
+            {
+                SetControlEnabling(RemoveTrustedWirelessButton, TrustedNetworkList.SelectedItems.Count > 0);
+            }
+            catch (UIChannelException ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageChannel, ex);
+            }
+            catch (ServiceException ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageService, ex);
+            }
+            catch (Exception ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageGeneric, ex);
+            }
         }
 
         private void AddToTrustedNetworkButtonClicked(object sender, RoutedEventArgs e)
@@ -158,9 +173,24 @@ namespace Intel.DigitalFenceUI
 
             // The list is not refreshed here, so removed entries stay shown until
             // RefreshWirelessList runs.
-            foreach (object itemSelected in TrustedNetworkList.SelectedItems)
+            try
             {
-                proxy.RemoveAsTrustedNetwork((WirelessData)itemSelected);
+                foreach (object itemSelected in TrustedNetworkList.SelectedItems)
+                {
+                    proxy.RemoveAsTrustedNetwork((WirelessData)itemSelected);
+                }
+            }
+            catch (UIChannelException ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageChannel, ex);
+            }
+            catch (ServiceException ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageService, ex);
+            }
+            catch (Exception ex)
+            {
+                showErrorAndClose(Properties.Resources.ErrorMessageGeneric, ex);
             }
         }
 

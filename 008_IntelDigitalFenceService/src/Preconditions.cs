@@ -86,7 +86,7 @@ namespace Intel.DigitalFenceService
                     return false;
                 }
 
-                int result = actualArray[idx].CompareTo(expectedArray[idx]);
+                int result = actualVersion.CompareTo(int.Parse(expectedArray[idx]));
 
                 if (result < 0)
                 {

@@ -11,10 +11,9 @@ namespace Intel.DigitalFence
         private static readonly object _syncObject = new Object();
         /// <summary>
         /// Opened once when the class is first touched, in every build, so the file is created even
-        /// where the DEBUG-only writer is compiled away; a failure here makes the whole class
-        /// unusable.
+        /// where the DEBUG-only writer is compiled away.
         /// </summary>
-        private static TextWriter tw = TextWriter.Synchronized(File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @"\DFDebug.log"));
+        private static TextWriter tw = OpenDebugLog();
 
         private const string EXCEPTION = "Exception: ";
 
@@ -65,9 +64,11 @@ namespace Intel.DigitalFence
                 }
                 catch (IOException)
                 {
-                    // After an IO failure the writer is closed and later writes throw
-                    // ObjectDisposedException, which this catch does not handle.
+                    // After an IO failure the writer is closed and later writes are dropped.
                     tw.Close();
+                }
+                catch (ObjectDisposedException)
+                {
                 }
             }
         }
@@ -96,6 +97,22 @@ namespace Intel.DigitalFence
             }
             catch (Exception)
             {
+            }
+        }
+
+        /// <summary>
+        /// A log file that can't be opened, in a folder that isn't writable or held by another
+        /// process, leaves only the file log silent, and the event log still works.
+        /// </summary>
+        private static TextWriter OpenDebugLog()
+        {
+            try
+            {
+                return TextWriter.Synchronized(File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @"\DFDebug.log"));
+            }
+            catch (Exception)
+            {
+                return TextWriter.Null;
             }
         }
 

@@ -25,5 +25,24 @@ namespace Intel.DigitalFence.Tests
                 Assert.Equal((int)LoggerEvent.CRITICAL, entries.Single(e => e.Message == message + " critical").InstanceId);
             }
         }
+
+        [Fact]
+        public void EntriesReachTheEventLogWhenTheDebugLogIsHeldElsewhere()
+        {
+            TestEnvironment.Init();
+            string message = "second logger " + Guid.NewGuid();
+            // This domain's Logger holds DFDebug.log open, as the service does for the UI beside it.
+            Logger.WriteInformationToEventViewer("first logger");
+            AppDomain second = AppDomain.CreateDomain("second logger", null, AppDomain.CurrentDomain.SetupInformation);
+            second.SetData("message", message);
+
+            second.DoCallBack(() => Logger.WriteErrorToEventViewer((string)AppDomain.CurrentDomain.GetData("message")));
+            AppDomain.Unload(second);
+
+            using (EventLog log = new EventLog("Application"))
+            {
+                Assert.Contains(message, log.Entries.Cast<EventLogEntry>().Select(e => e.Message));
+            }
+        }
     }
 }

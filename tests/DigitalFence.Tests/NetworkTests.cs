@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Xml.Serialization;
 using Intel.DigitalFenceService;
 using Xunit;
 
@@ -54,6 +58,23 @@ namespace Intel.DigitalFence.Tests
             Subnet subnet = new Subnet(IPAddress.Parse("10.1.4.0"), IPAddress.Parse("255.255.252.0"));
             Assert.True(network.IsIPInSubnet(IPAddress.Parse("10.1.7.255"), subnet));
             Assert.False(network.IsIPInSubnet(IPAddress.Parse("10.1.8.1"), subnet));
+        }
+
+        [Fact]
+        public void SubnetsInOneDocumentReadBackEach()
+        {
+            XmlSerializer serializer = new XmlSerializer(typeof(List<Subnet>));
+            StringWriter writer = new StringWriter();
+            serializer.Serialize(writer, new List<Subnet>
+            {
+                new Subnet(IPAddress.Parse("10.1.0.0"), IPAddress.Parse("255.255.0.0")),
+                new Subnet(IPAddress.Parse("192.168.1.0"), IPAddress.Parse("255.255.255.0"))
+            });
+
+            List<Subnet> read = (List<Subnet>)serializer.Deserialize(new StringReader(writer.ToString()));
+
+            Assert.Equal(new[] { "10.1.0.0", "192.168.1.0" }, read.Select(s => s.NetworkAddress.ToString()));
+            Assert.Equal(IPAddress.Parse("255.255.255.0"), read[1].Mask);
         }
     }
 }

@@ -56,10 +56,12 @@ namespace Intel.DigitalFence
 
         /// <summary>
         /// A missing or unparsable element is swallowed; if NetworkAddress fails, Mask is not read
-        /// either and both keep their previous values.
+        /// either and both keep their previous values. The reader is left past this subnet's end
+        /// tag, as the serializer expects, so what follows it in a larger document is read too.
         /// </summary>
         public void ReadXml(System.Xml.XmlReader reader)
         {
+            int depth = reader.Depth;
             try
             {
                 NetworkAddress = IPAddress.Parse(GetValueFromNode(reader, "NetworkAddress"));
@@ -71,6 +73,12 @@ namespace Intel.DigitalFence
             {
 
             }
+
+            while (reader.Depth > depth)
+            {
+                reader.Read();
+            }
+            reader.Read();
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)

@@ -36,12 +36,12 @@ namespace Intel.DigitalFenceService
 
         /// <summary>
         /// The WLAN client is kept even when there are no interfaces, so later calls see an empty
-        /// list rather than a null client.
+        /// list. Without a client, the Wi-Fi methods report no interface too.
         /// </summary>
         internal Network()
         {
             // Any failure here leaves the events silent, and if it happens before the client is
-            // created, later calls that read client.Interfaces will throw.
+            // created, later calls see no interface.
             try
             {
                 // Create the WLAN client instance
@@ -64,7 +64,7 @@ namespace Intel.DigitalFenceService
         }
 
         /// <summary>
-        /// This overload leaves client unset, so the Wi-Fi methods are not usable on an instance
+        /// This overload leaves client unset, so the Wi-Fi methods see no interface on an instance
         /// built this way.
         /// </summary>
         public Network(bool test)
@@ -167,7 +167,7 @@ namespace Intel.DigitalFenceService
 
         public bool IsWLanConnected()
         {
-            WlanClient.WlanInterface[] interfaceList = client.Interfaces;
+            WlanClient.WlanInterface[] interfaceList = (client == null) ? new WlanClient.WlanInterface[0] : client.Interfaces;
             if (interfaceList.Length == 0)
             {
                 return false;
@@ -208,7 +208,7 @@ namespace Intel.DigitalFenceService
         {
             // No interface and no connected network both yield an empty WirelessData, so callers
             // cannot tell the two apart.
-            WlanClient.WlanInterface[] interfaceList = client.Interfaces;
+            WlanClient.WlanInterface[] interfaceList = (client == null) ? new WlanClient.WlanInterface[0] : client.Interfaces;
             if (interfaceList.Length == 0)
             {
                 // not conected to wifi network
