@@ -155,7 +155,7 @@ namespace Intel.DigitalFence
 		  public void AddHomeWirelessNetwork(WirelessData network)
 		  {
 			  // Read, modify and write back; the whole list is rewritten and saved on every call.
-			  List<WirelessData> list = GetWirelessNetworks(KEY_HOME_W_NETWORK);
+			  List<WirelessData> list = GetWirelessNetworks(KEY_HOME_W_NETWORK, true);
         list.Add(network);
         SetWirelessNetworks(KEY_HOME_W_NETWORK, list);
 		  }
@@ -168,7 +168,7 @@ namespace Intel.DigitalFence
       public void RemoveHomeWirelessNetwork(WirelessData network)
       {
         // Read, modify and write back; if no entry matches, the list is saved unchanged.
-        List<WirelessData> list = GetWirelessNetworks(KEY_HOME_W_NETWORK);
+        List<WirelessData> list = GetWirelessNetworks(KEY_HOME_W_NETWORK, true);
         list.Remove(network);
         SetWirelessNetworks(KEY_HOME_W_NETWORK, list);
       }
@@ -205,7 +205,7 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
-          string.Format("Configuration Provider: could not get authentication algorithms, error: {0}", exc.Message);
+          Logger.WriteErrorToEventViewer(string.Format("Configuration Provider: could not get authentication algorithms, error: {0}", exc.Message));
         }
 
         return algorithmsList;
@@ -224,7 +224,7 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
-          string.Format("Configuration Provider: could not set Authentication Algorithms list, error: {0}", exc.Message);
+          Logger.WriteErrorToEventViewer(string.Format("Configuration Provider: could not set Authentication Algorithms list, error: {0}", exc.Message));
         }
       } 
       #endregion Authentication
@@ -247,7 +247,7 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
-          string.Format("Configuration Provider: could not get Cipher algorithms, error: {0}", exc.Message);
+          Logger.WriteErrorToEventViewer(string.Format("Configuration Provider: could not get Cipher algorithms, error: {0}", exc.Message));
         }
 
         return algorithmsList;
@@ -266,7 +266,7 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
-          string.Format("Configuration Provider: could not set Cipher Algorithms list, error: {0}", exc.Message);
+          Logger.WriteErrorToEventViewer(string.Format("Configuration Provider: could not set Cipher Algorithms list, error: {0}", exc.Message));
         }
       } 
       #endregion Ciphers
@@ -288,7 +288,7 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
-          string.Format("Configuration Provider: could not set SSID blacklist, error: {0}", exc.Message);
+          Logger.WriteErrorToEventViewer(string.Format("Configuration Provider: could not set SSID blacklist, error: {0}", exc.Message));
         }
       }
 
@@ -299,7 +299,7 @@ namespace Intel.DigitalFence
           return;
         }
 
-        List<string> list = GetSSIDBlacklist();
+        List<string> list = GetSSIDBlacklist(true);
         // Duplicates are not checked here; GetSSIDBlacklist removes them when the list is read
         // back.
         list.Add(ssid);
@@ -313,7 +313,7 @@ namespace Intel.DigitalFence
           return;
         }
 
-        List<string> list = GetSSIDBlacklist();
+        List<string> list = GetSSIDBlacklist(true);
         // Removes only the first matching entry of the list as read, and that list has already
         // been deduplicated.
         list.Remove(ssid);
@@ -322,13 +322,14 @@ namespace Intel.DigitalFence
       /// <summary>
       /// Get the SSIDs with will be blocked from being connected
       /// </summary>
+      /// <param name="rethrowReadError">true to rethrow a source error other than a missing key or section</param>
       /// <returns>List of blocked SSID, if no key is found, an empty list is returned</returns>
-      public List<string> GetSSIDBlacklist()
+      public List<string> GetSSIDBlacklist(bool rethrowReadError = false)
       {
         List<string> ssidList = new List<string>();
-        // GetStringValue returns an empty string on a source error, so a failure to read yields an
-        // empty list.
-        string value = GetStringValue(SECTION_NETWORK, KEY_SECURITY_SSID_BLACKLIST);
+        // GetStringValue returns an empty string on a source error, unless rethrowReadError is set,
+        // so a failure to read yields an empty list.
+        string value = GetStringValue(SECTION_NETWORK, KEY_SECURITY_SSID_BLACKLIST, rethrowReadError);
         if (!string.IsNullOrEmpty(value))
         {
           var array = value.Split('|');
@@ -794,7 +795,7 @@ namespace Intel.DigitalFence
 			#endregion Home Zone Detection
 
 			#region Private Methods
-      private string GetStringValue(string section, string value)
+      private string GetStringValue(string section, string value, bool rethrowReadError = false)
       {
         try
         {
@@ -802,11 +803,18 @@ namespace Intel.DigitalFence
         }
         catch (ConfigurationSourceException exc)
         {
+          // Add and Remove write the value back, so for them a value that can't be read is not an
+          // empty one.
+          if (rethrowReadError && !(exc is ConfigurationKeyNotFoundException) && !(exc is ConfigurationSectionNotFoundException))
+          {
+            throw;
+          }
+
           return string.Empty;
         }
       }
 
-      private List<WirelessData> GetWirelessNetworks(string type)
+      private List<WirelessData> GetWirelessNetworks(string type, bool rethrowReadError = false)
       {
         List<WirelessData> wirelessList = new List<WirelessData>();
         try
@@ -826,7 +834,12 @@ namespace Intel.DigitalFence
         }        
         catch (ConfigurationSourceException exc)
         {
-          
+          // Add and Remove write the list back, so for them a list that can't be read is not an
+          // empty one.
+          if (rethrowReadError && !(exc is ConfigurationSectionNotFoundException))
+          {
+            throw;
+          }
         }
 
         return wirelessList;

@@ -199,8 +199,7 @@ namespace Intel.DigitalFence
             // DWord.
             RecurseCopyKey(subKey, sectionKey);
 
-            // The section returned is the one passed in, not a section over the newly created key.
-            return sectionToCopy;
+            return new RegistryConfigurationSource.RegistryConfigurationSection(sectionKey);
         }
 
         /// <summary>
@@ -226,7 +225,7 @@ namespace Intel.DigitalFence
         {
             foreach (string val in sourceKey.GetValueNames())
             {
-                object value = sourceKey.GetValue(val);
+                object value = sourceKey.GetValue(val, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valueKind = sourceKey.GetValueKind(val);
                 destinationKey.SetValue(val, value, valueKind);
             }
@@ -336,13 +335,29 @@ namespace Intel.DigitalFence
         }
 
         /// <summary>
+        /// Gets the base key, created again after ClearAll has deleted it.
+        /// </summary>
+        private RegistryKey BaseKey
+        {
+            get
+            {
+                if (baseKey == null)
+                {
+                    baseKey = Registry.LocalMachine.CreateSubKey(baseString);
+                }
+
+                return baseKey;
+            }
+        }
+
+        /// <summary>
         /// Return component-defined configuration section.
         /// </summary>
         /// <param name="key">Name of the key that is to be get.</param>
         /// <returns>IConfigurationSection containing retrieved key.</returns> 
         public IConfigurationSection GetSection(string key)
         {
-            return RegistryUtility.GetSection(baseKey, key);
+            return RegistryUtility.GetSection(BaseKey, key);
         }
 
         /// <summary>
@@ -353,7 +368,7 @@ namespace Intel.DigitalFence
         /// <returns>IConfigurationSection containing set key.</returns> 
         public IConfigurationSection SetSection(string key, IConfigurationSection section)
         {
-            return RegistryUtility.SetSection(baseKey, key, section);
+            return RegistryUtility.SetSection(BaseKey, key, section);
         }
 
         /// <summary>
@@ -364,7 +379,7 @@ namespace Intel.DigitalFence
         {
             // The throwOnMissing flag is false, so clearing a section that does not exist does
             // nothing.
-            baseKey.DeleteSubKeyTree(key, false);
+            BaseKey.DeleteSubKeyTree(key, false);
         }
 
         /// <summary>
@@ -372,8 +387,10 @@ namespace Intel.DigitalFence
         /// </summary>
         public void ClearAll()
         {
-            // This removes the whole product key, including the key that baseKey refers to.
+            // This removes the whole product key, including the key that baseKey refers to, so the
+            // base key is created again only when a section is used after it.
             Registry.LocalMachine.DeleteSubKeyTree(baseString);
+            baseKey = null;
         }
 
         /// <summary>
@@ -758,8 +775,9 @@ namespace Intel.DigitalFence
 
                     // Needed to be backward compatible (bool), the boolean serialization is non-compliant:
                     // the boolean member needs to be converted back to lowercase (such as "True" to "true", "true" need to pass unmodified)
-                    string str = Regex.Replace((string)returnObj, "True", "true");
-                    str = Regex.Replace(str, "False", "false"); // will not replace "false"
+                    // Only whole element values are converted, so text such as an SSID "TrueNet" stays as it is.
+                    string str = Regex.Replace((string)returnObj, ">True<", ">true<");
+                    str = Regex.Replace(str, ">False<", ">false<"); // will not replace "false"
                     using (StringReader reader = new StringReader(str))
                     {
                         // After all error case, get the configuration item for the given Value, its an object and we need to deserialize it

@@ -8,7 +8,7 @@ namespace Intel.DigitalFence
     {
         static int Main(string[] args)
         {
-            string backupKey = @"SOFTWARE\" + (Environment.Is64BitOperatingSystem ? @"Wow6432Node":"") + @"\Intel\Digital Fence";
+            string backupKey = @"SOFTWARE" + (Environment.Is64BitOperatingSystem ? @"\Wow6432Node":"") + @"\Intel\Digital Fence";
             string backupFile = Path.GetTempPath() + @"DigitalFenceBackup.reg";
 
             TimeSpan restoreTimeout = new TimeSpan(0, 2, 0);

@@ -78,6 +78,10 @@ namespace Intel.DigitalFenceService
         public void OnActionsConfigurationChanged(object sender, EventArgs e)
         {
             List<string> customLibsPath = configurationProvider.GetCustomActionLibrariesPath();
+            if (this.action != null)
+            {
+                this.action.Dispose();
+            }
             action = new ActionComposition();
             List<ICustomActionContract> defaultAction = new List<ICustomActionContract>() { new HibernateAction() };
             action.AssembleCustomActions(defaultAction, customLibsPath);
@@ -163,6 +167,7 @@ namespace Intel.DigitalFenceService
                 }
                 catch (Exception)
                 {
+                    Logger.WriteErrorToEventViewer(Properties.Resources.EnableWakeTimerFailed);
                 }
             }
 

@@ -23,7 +23,8 @@ namespace Intel.DigitalFenceService
     {
         STOP = 0x00000001,
         SHUTDOWN = 0x00000005,
-        POWEREVENT = 0x0000000D
+        POWEREVENT = 0x0000000D,
+        SESSIONCHANGE = 0x0000000E
     }
 
     /// <summary>

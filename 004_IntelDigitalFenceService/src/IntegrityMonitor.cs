@@ -147,6 +147,8 @@ namespace Intel.DigitalFenceService {
 
                 if (monitorPowerOption != null)
                     monitorPowerOption.Dispose();
+
+                AppDomain.CurrentDomain.AssemblyLoad -= CheckDelayedLibrariesAreSigned;
             }
         }
         #endregion
@@ -305,15 +307,15 @@ namespace Intel.DigitalFenceService {
 
         /// <summary>
         /// Runs on the loading thread for every assembly loaded into the domain. Names are matched
-        /// case-sensitively. Only the presence of a signer certificate is checked here, without
-        /// WinTrust.
+        /// case-sensitively. As for the libraries, WinTrust also has to accept the embedded
+        /// signature.
         /// </summary>
         private void CheckDelayedLibrariesAreSigned(object sender, AssemblyLoadEventArgs args) {
             Assembly loaded = args.LoadedAssembly; 
             string assemblyName = loaded.GetName().Name;
             List<string> delayedAssemblies = fixedDelayedAssembliesToCheck.Concat(dynamicDelayedAssembliesToCheck).ToList();
             if (delayedAssemblies.Contains(assemblyName)) {
-                bool isSigned = (loaded.GetModules().First().GetSignerCertificate() != null);
+                bool isSigned = (loaded.GetModules().First().GetSignerCertificate() != null) && WinTrust.VerifyEmbeddedSignature(loaded.Location);
 
                 if (!isSigned) {
                     if (started) {

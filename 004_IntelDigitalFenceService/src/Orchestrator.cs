@@ -43,7 +43,7 @@ namespace Intel.DigitalFenceService
         #region Imports
         /// <summary>
         /// After registration, control requests reach DetailedCtrlCallbackFunc, which routes stop,
-        /// shutdown and power events itself.
+        /// shutdown, power and session events itself.
         /// </summary>
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern IntPtr RegisterServiceCtrlHandlerEx(string lpServiceName, ServiceCtrlHandlerCallbackEx cbex, IntPtr context);
@@ -118,6 +118,13 @@ namespace Intel.DigitalFenceService
                     // The value is restored to -1 right after the synchronous dispatch, so only
                     // handlers of this one setting change see the payload.
                     this.additionalPowerStatusData = -1;
+                    break;
+                case (int)ServiceControl.SESSIONCHANGE:
+                    // eventType is the WTS_SESSION_* reason, which SessionChangeReason numbers alike.
+                    if (this.SessionEvent != null)
+                    {
+                        this.SessionEvent(this, (SessionChangeReason)eventType);
+                    }
                     break;
                 default:
                     break;

@@ -154,14 +154,15 @@ namespace Intel.DigitalFenceService {
 
         /// <summary>
         /// The service is stopped before base.Rollback removes it. If the stop does not finish
-        /// within 240 seconds, the rollback is aborted with CantStopService.
+        /// within 240 seconds, the rollback is aborted with CantStopService. A service that was
+        /// never registered has nothing to stop.
         /// </summary>
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand)]
         public override void Rollback(IDictionary savedState) {
 
             using (ServiceController sc = new ServiceController(DFServiceInstaller.ServiceName)) {
                 try {
-                    if (sc.Status == ServiceControllerStatus.Running) {
+                    if (ServiceController.GetServices().Any(s => s.ServiceName == sc.ServiceName) && sc.Status == ServiceControllerStatus.Running) {
                         sc.Stop();
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(SERVICE_START_MAX_WAIT));
                         sc.Close();

@@ -158,6 +158,38 @@ namespace Intel.DigitalFence.Tests
 
             provider.RemoveHomeWirelessNetwork(new WirelessData("Home", "other name"));
             Assert.Equal(new[] { "Cafe" }, provider.GetHomeWirelessNetworks().Select(w => w.SSID));
+
+            provider.SetHomeWirelessNetworks(new List<WirelessData> { new WirelessData("TrueNet", "False start") });
+            Assert.Equal("TrueNet False start", provider.GetHomeWirelessNetworks().Select(w => w.SSID + " " + w.Name).Single());
+        }
+
+        [Fact]
+        public void ACopiedSectionIsWrittenThroughTheNewSection()
+        {
+            TestEnvironment.Init();
+            IConfigurationSource source = new RegistryConfigurationSource("Intel", "Test " + count++);
+            IConfigurationSection network = source.SetSection("Network");
+            network.Set("S3SleepDurationSeconds", 300);
+
+            source.SetSection("Copy", network).Set("S3SleepDurationSeconds", 600);
+
+            Assert.Equal(300, source.GetSection("Network").Get<int>("S3SleepDurationSeconds"));
+            Assert.Equal(600, source.GetSection("Copy").Get<int>("S3SleepDurationSeconds"));
+        }
+
+        [Fact]
+        public void SettingsAreWrittenAgainAfterAllAreCleared()
+        {
+            TestEnvironment.Init();
+            RegistryConfigurationSource source = new RegistryConfigurationSource("Intel", "Test " + count++);
+            ConfigurationProvider provider = new ConfigurationProvider(source);
+            provider.SetSleepDurationSeconds(300);
+
+            source.ClearAll();
+            Assert.Equal(900, provider.GetSleepDurationSeconds());
+            provider.SetSleepDurationSeconds(600);
+
+            Assert.Equal(600, provider.GetSleepDurationSeconds());
         }
 
         [Fact]

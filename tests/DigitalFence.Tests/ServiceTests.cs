@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceProcess;
 using Intel.DigitalFenceService;
 using Xunit;
 
@@ -49,6 +50,18 @@ namespace Intel.DigitalFence.Tests
             Assert.Contains(Intel.DigitalFenceService.Properties.Resources.ServiceClosed, LogEntriesSince(start).Select(e => e.Message));
             Assert.False(IntegrityMonitorTests.Raised(handler => monitor.GlobalConfigurationChanged += new GlobalConfigurationChangedHandler(handler),
                 () => RegistryBackupTests.ServiceSettings().SetSleepDurationSeconds(1234)));
+        }
+
+        [Fact]
+        public void SessionChangesReachTheSubscribersThroughTheControlHandler()
+        {
+            Orchestrator orchestrator = new Orchestrator();
+            List<SessionChangeReason> reasons = new List<SessionChangeReason>();
+            orchestrator.SessionEvent += (sender, reason) => reasons.Add(reason);
+
+            orchestrator.DetailedCtrlCallbackFunc((int)ServiceControl.SESSIONCHANGE, (int)SessionChangeReason.SessionLock, IntPtr.Zero, IntPtr.Zero);
+
+            Assert.Equal(SessionChangeReason.SessionLock, reasons.Single());
         }
 
         [Fact]
